@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 
 namespace DRAVEZA
@@ -29,7 +30,7 @@ namespace DRAVEZA
                 // The engine class needs a public constructor taking a single int, because
                 // Activator matches the constructor to the types of these arguments.
                 object[] arguments = { _engineType };
-                var s = EnginePath + "\\ANSODS.dll";
+                var s = Path.Combine(EnginePath, "ANSODS.dll");
                 Assembly currentAsm1 = Assembly.LoadFrom(s);
                 // GetType returns null for an unknown name, and CreateInstance then throws, which
                 // lands in the catch below.
