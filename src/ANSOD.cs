@@ -198,7 +198,6 @@ namespace DRAVEZA
             catch (Exception e)
             {
                 _message = e.Message;
-                _status = 0;
                 Console.WriteLine("DetectObjects:ANSOD, failed to perform detection. " + e.Message);
                 return false;
             }
@@ -226,7 +225,6 @@ namespace DRAVEZA
             catch (Exception e)
             {
                 _message = e.Message;
-                _status = 0;
                 Console.WriteLine("DetectLVObjects:ANSOD, failed to perform detection. " + e.Message);
                 return false;
             }
@@ -252,7 +250,6 @@ namespace DRAVEZA
             catch (Exception e)
             {
                 _message = e.Message;
-                _status = 0;
                 Console.WriteLine("DetectObjects:ANSOD, failed to perform detection. " + e.Message);
                 return false;
             }

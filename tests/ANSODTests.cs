@@ -65,6 +65,11 @@ namespace DRAVEZA.Tests
             Assert.Equal(-1, od.GetStatus());
             Assert.Contains("ANSODS.dll", od.GetMessage());
             Assert.Equal(-3, od.Initialise(Model, "stand-in"));
+            // A failed detection leaves the failed load showing
+            Assert.False(od.DetectObjects(new byte[12], 2, 2, ref _boxes, ref _scores, ref _classes));
+            Assert.False(od.DetectLVObjects(new byte[16], 2, 2, ref _boxes, ref _scores, ref _classes));
+            Assert.False(od.DetectJpegStreamObjects(new byte[12], 2, 2, ref _boxes, ref _scores, ref _classes));
+            Assert.Equal(-1, od.GetStatus());
         }
 
         [Fact]
