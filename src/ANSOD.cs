@@ -30,14 +30,13 @@ namespace DRAVEZA
                 // The engine class needs a public constructor taking a single int, because
                 // Activator matches the constructor to the types of these arguments.
                 object[] arguments = { _engineType };
-                var s = Path.Combine(EnginePath, "ANSODS.dll");
-                Assembly currentAsm1 = Assembly.LoadFrom(s);
+                var engineFile = Path.Combine(EnginePath, "ANSODS.dll");
                 // GetType returns null for an unknown name, and CreateInstance then throws, which
                 // lands in the catch below.
-                type = currentAsm1.GetType("DRAVEZA.ODHUB");
+                type = Assembly.LoadFrom(engineFile).GetType("DRAVEZA.ODHUB");
                 ObjectInstance = Activator.CreateInstance(type, arguments);
                 _status = 0; // Successful
-                _message = "Successful loading engine: " + s;
+                _message = "Successful loading engine: " + engineFile;
             }
             catch (Exception e)
             {
@@ -107,25 +106,25 @@ namespace DRAVEZA
         public string GetLicenseInformation()
         {
             // Get the method information using the method info class
-            MethodInfo mi1 = type.GetMethod("GetLicenseInformation");
+            MethodInfo method = type.GetMethod("GetLicenseInformation");
             if (_debug)
             {
                 Console.WriteLine("GetLicenseInformation:ANSOD, get license information");
             }
             // Invoke the method
-            return (string)mi1.Invoke(ObjectInstance, null);
+            return (string)method.Invoke(ObjectInstance, null);
         }
 
         public bool IsYoloEngine()
         {
             // Get the method information using the method info class
-            MethodInfo mi1 = type.GetMethod("IsYoloEngine");
+            MethodInfo method = type.GetMethod("IsYoloEngine");
             if (_debug)
             {
                 Console.WriteLine("IsYoloEngine:ANSOD, check yolo engine");
             }
             // Invoke the method
-            return (bool)mi1.Invoke(ObjectInstance, null);
+            return (bool)method.Invoke(ObjectInstance, null);
         }
         public string[] GetLicenseContentInformation()
 
